@@ -1,0 +1,14 @@
+using System.ComponentModel.DataAnnotations.Schema;
+using BelraNo.Bpm.Data.Entitys;
+using BelraNo.Bpm.Data.Enums;
+using BelraNo.Bpm.Enums;
+using BelraNo.Dataview;
+using BelraNo.Ms.Data.Entitys;
+using SqlSugar;
+
+namespace BelraNo.Bpm.Data.Dataviews;
+
+[Dataview(Title = "流程节点")]
+public class ProcessNodeDv : ProcessNodeEntity
+{
+}
