@@ -1,6 +1,5 @@
 using BelraNo.Bpm.Data.Entitys;
 using BelraNo.Bpm.Data.Enums;
-using BelraNo.Bpm.Exceptions;
 using BelraNo.Database;
 using SqlSugar;
 using WorkflowCore.Interface;

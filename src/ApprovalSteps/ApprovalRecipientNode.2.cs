@@ -12,7 +12,7 @@ public class ApprovalRecipientNode : StepBodyAsync
     public Func<Task<List<long>>>? RecipientHandler { get; set; }=null;
     public override async Task<ExecutionResult> RunAsync(IStepExecutionContext context)
     {
-        var dbClient = MkApp.GetRequiredService<SqlSugarScope>();
+        var dbClient = SysaLio.GetRequiredService<SqlSugarScope>();
 
         var recipientTargets = await RecipientHandler!();
         if (recipientTargets.Count > 0)

@@ -5,6 +5,9 @@ namespace BelraNo.Bpm.ApprovalSteps
     // 附带审批人及审批信息的审批事件
     public class SubmitApproverEvent
     {
+        // 事件名称（流程等待与提交审批共用）
+        public const string EventName = nameof(SubmitApproverEvent);
+
         // 审批结果
         public ApprovalStatusEnum Result { set; get;} = ApprovalStatusEnum.READY;
 

@@ -173,7 +173,7 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
             prevNodeId = (long)parentId;
         }
 
-        return await dbClient.Queryable<ProcessNodeEntity>().SingleAsync(it => it.PrevNodeId == prevNodeId);
+        return await dbClient.Queryable<ProcessNodeEntity>().SingleAsync(it => it.PrevNodeId == prevNodeId && it.ParentNodeId != prevNodeId);
     }
     #endregion
     /// <summary>
@@ -212,7 +212,7 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
 
         // 对于不能重复发起的流程，但是有一个发起者，一个流程正在执行的，就不能重复发起！
         if (!process.AllowRepeatedLaunch && await DbClient.Queryable<ProcessApprovalRecordEntity>()
-            .AnyAsync(it => it.ProcessId == processId && it.SenderId == senderId && it.Status == ApprovalStatusEnum.READY_APPROVAL))
+            .AnyAsync(it => it.ProcessId == processId && it.SenderId == senderId && it.Status == ApprovalStatusEnum.READY))
         {
             throw new Exception("不能重复发起！");
         }
@@ -241,7 +241,7 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
                     RecId = refDataRecId,
                     DataFormName = startProcessNode.Options.DataFormName,
                     SenderId = senderId,
-                    Status = ApprovalStatusEnum.READY_APPROVAL // 待审批中，因为审批是多人的，在审批表示待审批，等到审批结果出来了，再把状态设置为正确！
+                    Status = ApprovalStatusEnum.READY // 待审批中，因为审批是多人的，在审批表示待审批，等到审批结果出来了，再把状态设置为正确！
                 }).AutoExecuteReturnRecIdAsync();
 
 
@@ -368,7 +368,7 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
                         {
                             isSkip = true;
                         }
-                        else if (processers.Count == allApprovalNodeRecords.Count) // 已经有人拒绝啦，直接结果提前出来
+                        else if (approvalStatus == ApprovalStatusEnum.REJECT) // 已经有人拒绝啦，直接结果提前出来
                         {
                             approvalStatus = ApprovalStatusEnum.REJECT;
                             isSkip = true;
@@ -392,7 +392,7 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
                                 await DbClient.Insertable(new ProcessNodeApprovalRecordEntity
                                 {
                                     ProcessNodeExecRecordId = execNodeData.Id,
-                                    Status = ApprovalStatusEnum.READY_APPROVAL,
+                                    Status = ApprovalStatusEnum.READY,
                                     ApprovalId = processers[allApprovalNodeRecords.Count],
                                 }).AutoExecuteReturnRecIdAsync();
                             }
@@ -513,15 +513,15 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
                                     await db.Insertable(processers.Select(approvalId => new ProcessNodeApprovalRecordEntity
                                     {
                                         ProcessNodeExecRecordId = nodeExecRecord.Id,
-                                        Status = ApprovalStatusEnum.READY_APPROVAL,
+                                        Status = ApprovalStatusEnum.READY,
                                         ApprovalId = approvalId,
                                     }).ToList()).AutoExecuteReturnRecIdAsync();
                                     break;
-                                case ApprovalMethodEnum.SEQUENTIAL:
+                                case ApprovalMethodEnum.SEQUENCE:
                                     await db.Insertable(new ProcessNodeApprovalRecordEntity
                                     {
                                         ProcessNodeExecRecordId = nodeExecRecord.Id,
-                                        Status = ApprovalStatusEnum.READY_APPROVAL,
+                                        Status = ApprovalStatusEnum.READY,
                                         ApprovalId = processers[0],
                                     }).AutoExecuteReturnRecIdAsync();
                                     break;
@@ -625,6 +625,7 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
                                 RecipientId = recipientId,
                             }).ToList()).AutoExecuteReturnRecIdAsync();
                         }
+                        ProcessNextNode(senderId, processId, processNodeId, recStatus, processApprovalRecordId, nodeParentId2);
                         break;
 
                     //选择推送方式通知给决策人；
@@ -644,6 +645,7 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
                                 });
                             }
                         }
+                        ProcessNextNode(senderId, processId, processNodeId, recStatus, processApprovalRecordId, nodeParentId2);
                         break;
                     case ProcessNodeTypeEnum.END:
                     default:
@@ -689,7 +691,7 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
                         {
                             // 更新审批记录实体表
                             await db.Updateable<ProcessApprovalRecordEntity>().SetColumns(it => it.Status == approvalState)
-                                .SetColumns(it => it.Memo == remark2).Where(it => it.Id == processApprovalRecordId && it.Status == (int)ApprovalStatusEnum.READY_APPROVAL).ExecuteCommandAsync();
+                                .SetColumns(it => it.Memo == remark2).Where(it => it.Id == processApprovalRecordId && it.Status == (int)ApprovalStatusEnum.READY).ExecuteCommandAsync();
                         }
                         break;
                         #endregion

@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations.Schema;
 using BelraNo.Bpm.Data.Entitys;
 using BelraNo.Bpm.Data.Enums;
-using BelraNo.Bpm.Enums;
 using BelraNo.Dataview;
 using BelraNo.Ms.Data.Entitys;
 using SqlSugar;
