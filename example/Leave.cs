@@ -63,6 +63,7 @@ public class LeaveApprovalFlow : IWorkflow<ApprovalContext<LeaveDv>>
                     .StartWith<WaitFor>()
                         .Input(step => step.EventName, data => SubmitApproverEvent.EventName)
                         .Input(step => step.EventKey, data => data.ApprovalRecordId.ToString())
+                        .Input(step => step.EffectiveDate, data => DateTime.UtcNow)
                         .Output((step, data) =>
                         {
                             var submit = (SubmitApproverEvent)step.EventData;

@@ -57,7 +57,7 @@ namespace BelraNo.Bpm.ApprovalSteps
                         if (ApprovalContext.Result==ApprovalStatusEnum.REJECT)
                         {
                             ApprovalContext.Result = ApprovalStatusEnum.REJECT;
-                            ApprovalContext.Reason = tempApprovalRecordDetailRecord.LastOrDefault(item=>item.Status== ApprovalStatusEnum.REJECT&&!string.IsNullOrEmpty(item.Reason))?.Reason;
+                            ApprovalContext.Reason = tempApprovalRecordDetailRecord.LastOrDefault(item=>item.Status== ApprovalStatusEnum.REJECT&&!string.IsNullOrEmpty(item.Reason))?.Reason ?? ApprovalContext.Reason;
                         }
                         else if(ApprovalContext.Result==ApprovalStatusEnum.PASS&&(approvalRecordDetailRecords.Count- tempApprovalRecordDetailRecord.Count)==1&& tempApprovalRecordDetailRecord.All(item => item.Status != ApprovalStatusEnum.REJECT))
                         {
@@ -75,7 +75,7 @@ namespace BelraNo.Bpm.ApprovalSteps
                         if (ApprovalContext.Result==ApprovalStatusEnum.REJECT)
                         {
                             ApprovalContext.Result = ApprovalStatusEnum.REJECT;
-                            ApprovalContext.Reason = tempApprovalRecordDetailRecord.LastOrDefault(item => item.Status == ApprovalStatusEnum.REJECT && !string.IsNullOrEmpty(item.Reason))?.Reason;
+                            ApprovalContext.Reason = tempApprovalRecordDetailRecord.LastOrDefault(item => item.Status == ApprovalStatusEnum.REJECT && !string.IsNullOrEmpty(item.Reason))?.Reason ?? ApprovalContext.Reason;
                         }
                         else if(waitQueueApprovalDetailRecords.Count==0&&ApprovalContext.Result==ApprovalStatusEnum.PASS&&tempApprovalRecordDetailRecord.All(item => item.Status != ApprovalStatusEnum.REJECT))
                         {

@@ -114,6 +114,7 @@ public class ApprovalController : ControllerBase
             .LeftJoin<ApprovalRecordEntity>((a, info) => a.ApprovalRecordId == info.Id)
             .Select((a, info) => new ApprovalRecordDto
             {
+                ApprovalId = info.Id,
                 InitiatorId = info.InitiatorId,
                 ApprovalFlowName = info.WorkflowMark,
                 WorkflowId = info.WorkflowId,
@@ -193,6 +194,7 @@ public class ApprovalController : ControllerBase
             .Where(item => item.InitiatorId == authMember!.Id)
             .Select(item => new ApprovalRecordDto
             {
+                ApprovalId = item.Id,
                 SubmitDate = item.CreatedTime,
                 ApprovalFlowName = item.WorkflowMark,
                 WorkflowId = item.WorkflowId,
@@ -229,6 +231,7 @@ public class ApprovalController : ControllerBase
             .LeftJoin<ApprovalRecordEntity>((a, info) => a.ApprovalRecordId == info.Id)
             .Select((a, info) => new ApprovalRecordDto
             {
+                ApprovalId = info.Id,
                 CurrentHandlerId = a.HandlerId,
                 SubmitDate = a.CreatedTime,
                 ApprovalFlowName = info.WorkflowMark,
