@@ -117,11 +117,12 @@ public class ApprovalFlowTests(BpmHost host) : IClassFixture<BpmHost>
     public async Task Submission_ByAMemberWhoIsNotAnApprover_LeavesItReady()
     {
         var record = await Initiate(days: 2);
+        var refused = new TaskCompletionSource<Exception>();
+        host.Services.GetRequiredService<IWorkflowHost>().OnStepError += (flow, step, error) => refused.TrySetResult(error);
 
         await Submit(4, record.Id, ApprovalStatusEnum.PASS);
 
-        // 审批结点拒绝了这次审批（出错后等待重试）
-        await BpmHost.Until(() => Workflows.GetWorkflowInstance(record.WorkflowId), flow => flow.ExecutionPointers.Any(p => p.RetryCount > 0));
+        Assert.Equal("无效的审批行为！", (await refused.Task.WaitAsync(TimeSpan.FromSeconds(10))).Message);
         Assert.Equal(ApprovalStatusEnum.READY, (await Record(record.Id)).Status);
         Assert.All(await host.Db.Queryable<ApprovalDetailRecordEntity>().Where(it => it.ApprovalRecordId == record.Id).ToListAsync(),
             detail => Assert.Equal(ApprovalStatusEnum.READY, detail.Status));
