@@ -17,8 +17,6 @@ public interface IDataServiceProvider<T> where T : class, IDataEntity, new()
     /// </summary>
     long SaveData(T data);
 
-    T? GetDetailMainRecId(string recId);
-
     List<T> AllList();
 }
 
@@ -33,6 +31,7 @@ public class DbDataServiceProvider<T> : IDataServiceProvider<T> where T : class,
         return data.Id;
     });
 
+    // the record of an approval list row, called by name through reflection
     public T? GetDetailMainRecId(string recId) => Client.Run(db => db.GetTable<T>().FirstOrDefault(it => it.Id == long.Parse(recId)));
 
     public List<T> AllList() => Client.Run(db => db.GetTable<T>().ToList());

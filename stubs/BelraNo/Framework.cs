@@ -2,7 +2,6 @@
 // DI markers, the paged result, type extensions and the Mvc attributes it declares.
 using System.ComponentModel.DataAnnotations;
 using System.Reflection;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
 namespace BelraNo.FriendlyException

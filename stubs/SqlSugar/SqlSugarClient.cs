@@ -4,7 +4,6 @@ using LinqToDB;
 using LinqToDB.Data;
 using LinqToDB.DataProvider.SQLite;
 using System.Linq.Expressions;
-using System.Reflection;
 
 namespace SqlSugar;
 

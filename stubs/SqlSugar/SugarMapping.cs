@@ -1,5 +1,4 @@
 // Stand-in for SqlSugar's mapping attributes, which no registry serves: linq2db reads them through SugarMapping.
-using LinqToDB.Common;
 using LinqToDB.Mapping;
 using LinqToDB.Metadata;
 using Newtonsoft.Json;
