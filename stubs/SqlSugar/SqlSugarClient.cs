@@ -67,6 +67,8 @@ public class SqlSugarClient : ISqlSugarClient
         return work(db);
     }
 
+    // Microsoft.Data.Sqlite answers synchronously: yield, so that work fired inside a transaction
+    // (WorkFlowServiceImpl.ProcessNextNode) waits for its commit instead of blocking it.
     internal Task<TResult> RunAsync<TResult>(Func<DataConnection, TResult> work) => Task.Run(() => Run(work));
 
     // Not async, so that the caller's flow sees the transaction.
