@@ -114,17 +114,19 @@ public class ApprovalFlowTests(BpmHost host) : IClassFixture<BpmHost>
     }
 
     [Fact]
-    public async Task Submission_ByAMemberWhoIsNotAnApprover_LeavesItReady()
+    public async Task Submission_RefusedUnlessFromAnApproverStillWaiting_AndTheApprovalGoesOn()
     {
         var record = await Initiate(days: 2);
-        var refused = new TaskCompletionSource<Exception>();
-        host.Services.GetRequiredService<IWorkflowHost>().OnStepError += (flow, step, error) => refused.TrySetResult(error);
+        await Submit(2, record.Id, ApprovalStatusEnum.PASS);
+        await Decision(record.Id, 2);
 
-        await Submit(4, record.Id, ApprovalStatusEnum.PASS);
+        foreach (var member in new long[] { 2, 4 })
+        {
+            var refused = await host.Call(member, "approval/submit", new { approvalId = record.Id, result = ApprovalStatusEnum.PASS, reason = "" });
+            Assert.Contains("无效的审批行为！", await refused.Content.ReadAsStringAsync());
+        }
 
-        Assert.Equal("无效的审批行为！", (await refused.Task.WaitAsync(TimeSpan.FromSeconds(10))).Message);
-        Assert.Equal(ApprovalStatusEnum.READY, (await Record(record.Id)).Status);
-        Assert.All(await host.Db.Queryable<ApprovalDetailRecordEntity>().Where(it => it.ApprovalRecordId == record.Id).ToListAsync(),
-            detail => Assert.Equal(ApprovalStatusEnum.READY, detail.Status));
+        await Submit(3, record.Id, ApprovalStatusEnum.PASS);
+        Assert.Equal(ApprovalStatusEnum.PASS, (await Finished(record.Id)).Status);
     }
 }

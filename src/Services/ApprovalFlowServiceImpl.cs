@@ -1,8 +1,10 @@
 using BelraNo.Bpm.ApprovalSteps;
 using BelraNo.Bpm.Data.Bos;
+using BelraNo.Bpm.Data.Entitys;
 using BelraNo.Bpm.Data.Enums;
 using BelraNo.Database;
 using BelraNo.DependencyInjection;
+using BelraNo.FriendlyException;
 using SqlSugar;
 using WorkflowCore.Interface;
 
@@ -28,10 +30,12 @@ public class ApprovalFlowServiceImpl : IApprovalFlowService, ISingleton
         await WorkflowHost.StartWorkflow(flowName, new ApprovalContext<T> { InitiatorId = initiatorId, Data = formData });
     }
 
-    // 提交审批：以审批记录ID为键发布审批事件
-    public Task SubmitApproval(long approverId, long aprovalId, ApprovalStatusEnum result, string reason)
+    // 提交审批：与审批结点同一规则，只有在该审批记录上仍待审批的审批人可提交；再以审批记录ID为键发布审批事件
+    public async Task SubmitApproval(long approverId, long aprovalId, ApprovalStatusEnum result, string reason)
     {
-        return WorkflowHost.PublishEvent(SubmitApproverEvent.EventName, aprovalId.ToString(), new SubmitApproverEvent
+        var sqlSugarClient = SysaLio.GetRequiredService<SqlSugarScope>();
+        if (!await sqlSugarClient.Queryable<ApprovalDetailRecordEntity>().AnyAsync(it => it.ApprovalRecordId == aprovalId && it.ApproverId == approverId && it.Status == ApprovalStatusEnum.READY)) throw Oops.Bah("无效的审批行为！");
+        await WorkflowHost.PublishEvent(SubmitApproverEvent.EventName, aprovalId.ToString(), new SubmitApproverEvent
         {
             ApprovalRecordId = aprovalId,
             ApproverId = approverId,
