@@ -39,7 +39,7 @@ public class LeaveController : ApprovalDataviewController<LeaveDv>
 }
 
 /// <summary>
-/// 请假审批：成员 2、3 审批（三天以上依次审批，否则会签），抄送成员 4
+/// 请假审批：成员 2、3 审批（三天以上依次审批，一天或签，否则会签），抄送成员 4
 /// </summary>
 [ApprovalFlow(Name = "LeaveApproval", Desc = "请假审批")]
 public class LeaveApprovalFlow : IWorkflow<ApprovalContext<LeaveDv>>
@@ -57,7 +57,7 @@ public class LeaveApprovalFlow : IWorkflow<ApprovalContext<LeaveDv>>
                 .Input(step => step.ApprovalContext, data => data)
                 .Input(step => step.ProcesserType, data => "MEMBER")
                 .Input(step => step.ProcesserList, data => new List<long> { 2, 3 })
-                .Input(step => step.ApprovalMethod, data => data.Data.Days > 3 ? ApprovalMethodEnum.SEQUENCE : ApprovalMethodEnum.AND)
+                .Input(step => step.ApprovalMethod, data => data.Data.Days > 3 ? ApprovalMethodEnum.SEQUENCE : data.Data.Days > 1 ? ApprovalMethodEnum.AND : ApprovalMethodEnum.OR)
             .While(data => data.Result == ApprovalStatusEnum.READY)
                 .Do(loop => loop
                     .StartWith<WaitFor>()

@@ -10,7 +10,7 @@ namespace BelraNo.Bpm.Tests;
 
 /// <summary>
 /// Approval flows (code-defined, on WorkflowCore): the example's flow, where members 2 and 3 approve
-/// (in sequence above three days, else both must agree) and member 4 receives a copy.
+/// (in sequence above three days, either one for a day, else both must agree) and member 4 receives a copy.
 /// </summary>
 public class ApprovalFlowTests(BpmHost host) : IClassFixture<BpmHost>
 {
@@ -69,10 +69,10 @@ public class ApprovalFlowTests(BpmHost host) : IClassFixture<BpmHost>
     [Fact]
     public async Task Lists_ShowTheApprovalToItsApproversInitiatorAndRecipients()
     {
-        var record = await Initiate(days: 1);
+        var record = await Initiate(days: 2);
         var waiting = Assert.Single(await Rows(2, "list", record.Id));
         Assert.Equal("请假审批", waiting.GetProperty("approvalFlowDesc").GetString());
-        Assert.Equal(1, waiting.GetProperty("receiptRecord").GetProperty("days").GetInt32());
+        Assert.Equal(2, waiting.GetProperty("receiptRecord").GetProperty("days").GetInt32());
 
         await Submit(2, record.Id, ApprovalStatusEnum.PASS);
         await Decision(record.Id, 2);
@@ -111,6 +111,13 @@ public class ApprovalFlowTests(BpmHost host) : IClassFixture<BpmHost>
         var finished = await Finished(record.Id);
         Assert.Equal(ApprovalStatusEnum.REJECT, finished.Status);
         Assert.Equal("人手不够", finished.Reason);
+
+        // 或签：一人驳回时等另一人
+        record = await Initiate(days: 1);
+        await Submit(2, record.Id, ApprovalStatusEnum.REJECT);
+        await Decision(record.Id, 2);
+        await Submit(3, record.Id, ApprovalStatusEnum.PASS);
+        Assert.Equal(ApprovalStatusEnum.PASS, (await Finished(record.Id)).Status);
     }
 
     [Fact]

@@ -156,6 +156,11 @@ public class ProcessTests(BpmHost host) : IClassFixture<BpmHost>
         var exec = await Waiting(record);
         Assert.Equal([2L, 3L], (await Approvals(exec.Id)).Select(a => a.ApprovalId).Order());
         await Approve(2, exec.Id, ApprovalStatusEnum.PASS);
+        foreach (var member in new long[] { 2, 4 }) // 已审批的、不是审批人的都不能再审批
+        {
+            var refused = await host.Call(member, "work-flow/approval", new { nodeExecId = exec.Id, status = ApprovalStatusEnum.REJECT, reason = "" });
+            Assert.Equal("无效的审批行为！", await refused.Content.ReadAsStringAsync());
+        }
         Assert.Equal(ApprovalStatusEnum.READY, (await host.Db.Queryable<ProcessApprovalRecordEntity>().FirstAsync(it => it.Id == record)).Status);
         await Approve(3, exec.Id, ApprovalStatusEnum.PASS);
 
@@ -165,23 +170,39 @@ public class ProcessTests(BpmHost host) : IClassFixture<BpmHost>
         Assert.Equal([sender, approver, recipient, notification, end], await ExecutedNodes(record));
         Assert.Equal([4L], (await host.Db.Queryable<ProcessRecipientRecordEntity>().Where(it => it.ProcessApprovalRecordId == record).ToListAsync()).Select(r => r.RecipientId));
         Assert.Equal([2L, 3L], (await host.Db.Queryable<MsMessageEntity>().Where(it => it.Title == "请假").ToListAsync()).Select(m => m.ReceiverId).Order());
+
+        // 两人同时通过（都等到数据库写锁释放）
+        record = await Start(process);
+        exec = await Waiting(record);
+        await host.Db.Ado.BeginTranAsync();
+        var both = Task.WhenAll(Approve(2, exec.Id, ApprovalStatusEnum.PASS), Approve(3, exec.Id, ApprovalStatusEnum.PASS));
+        await Task.Delay(500);
+        await host.Db.Ado.CommitTranAsync();
+        await both;
+        Assert.Equal(ApprovalStatusEnum.PASS, (await Finished(record)).Status);
     }
 
     [Fact]
     public async Task Approval_FollowsTheNodesApprovalMethod()
     {
-        // 或签：一人通过即可
+        // 或签：一人通过即可；一人驳回时等其他人，都驳回才驳回
         var (process, sender, end) = await NewProcess();
         await EndAfter(process, end, await Approver(process, sender, ApprovalMethodEnum.OR, 2, 3));
         var record = await Start(process);
         await Approve(3, (await Waiting(record)).Id, ApprovalStatusEnum.PASS);
         Assert.Equal(ApprovalStatusEnum.PASS, (await Finished(record)).Status);
+        record = await Start(process);
+        var exec = await Waiting(record);
+        await Approve(2, exec.Id, ApprovalStatusEnum.REJECT);
+        Assert.Equal(ProcessNodeExecStatusEnum.PROCESSING, (await host.Db.Queryable<ProcessNodeExecRecordEntity>().FirstAsync(it => it.Id == exec.Id)).Status);
+        await Approve(3, exec.Id, ApprovalStatusEnum.REJECT);
+        Assert.Equal(ApprovalStatusEnum.REJECT, (await Finished(record)).Status);
 
         // 依次审批：第一位通过后才轮到第二位
         (process, sender, end) = await NewProcess();
         await EndAfter(process, end, await Approver(process, sender, ApprovalMethodEnum.SEQUENCE, 2, 3));
         record = await Start(process);
-        var exec = await Waiting(record);
+        exec = await Waiting(record);
         Assert.Equal([2L], (await Approvals(exec.Id)).Select(a => a.ApprovalId));
         await Approve(2, exec.Id, ApprovalStatusEnum.PASS);
         Assert.Equal([2L, 3L], (await Approvals(exec.Id)).Select(a => a.ApprovalId));

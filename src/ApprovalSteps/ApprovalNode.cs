@@ -48,7 +48,7 @@ namespace BelraNo.Bpm.ApprovalSteps
                 switch (approvalMethod)
                 {
                     case ApprovalMethodEnum.OR:
-                        if (ApprovalContext.Result == ApprovalStatusEnum.REJECT && approvalRecordDetailRecords.Count < tempApprovalRecordDetailRecord.Count)
+                        if (ApprovalContext.Result == ApprovalStatusEnum.REJECT && approvalRecordDetailRecords.Count - tempApprovalRecordDetailRecord.Count > 1)
                         {
                             ApprovalContext.Result = ApprovalStatusEnum.READY;
                         }

@@ -30,7 +30,7 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
     /// 构造函数
     /// </summary>
     /// <param name="dbClient"></param>
-    public WorkFlowServiceImpl(SqlSugarClient dbClient)
+    public WorkFlowServiceImpl(SqlSugarScope dbClient)
     {
         DbClient = dbClient;
     }
@@ -239,7 +239,7 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
                 {
                     ProcessId = process.Id,
                     RecId = refDataRecId,
-                    DataFormName = startProcessNode.Options.DataFormName,
+                    DataFormName = startProcessNode.Options?.DataFormName,
                     SenderId = senderId,
                     Status = ApprovalStatusEnum.READY // 待审批中，因为审批是多人的，在审批表示待审批，等到审批结果出来了，再把状态设置为正确！
                 }).AutoExecuteReturnRecIdAsync();
@@ -284,11 +284,11 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
     public virtual async Task Approval(long nodeExecId, long approvalId, ApprovalStatusEnum status, string reason)
     {
         var approvalStatus = status;
-        var allApprovalNodeRecords = await DbClient.Queryable<ProcessNodeApprovalRecordEntity>().Where(it => it.ProcessNodeExecRecordId == nodeExecId).ToListAsync();
 
         try
         {
             await DbClient.Ado.BeginTranAsync();
+            var allApprovalNodeRecords = await DbClient.Queryable<ProcessNodeApprovalRecordEntity>().Where(it => it.ProcessNodeExecRecordId == nodeExecId).ToListAsync();
 
             // 1. 获取当前人审批的记录数据
             var execNodeData = await DbClient.Queryable<ProcessNodeExecRecordEntity>()
@@ -341,6 +341,9 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
             }
             else
             {
+                // 3.3 审批人须在该节点上仍待审批
+                if (!allApprovalNodeRecords.Any(it => it.ApprovalId == approvalId && it.Status == ApprovalStatusEnum.READY)) throw new Exception("无效的审批行为！");
+
                 // 4. 更新审批表数据
                 await DbClient.Updateable<ProcessNodeApprovalRecordEntity>().SetColumns(it => it.Status == status)
                     .SetColumns(it => it.Reason == reason)
@@ -352,7 +355,7 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
                     case ApprovalMethodEnum.OR:
 
                         // 或签
-                        if (approvalStatus is ApprovalStatusEnum.REJECT && processers.Count == allApprovalNodeRecords.Count ||
+                        if (approvalStatus is ApprovalStatusEnum.REJECT && processers.Count - allApprovalNodeRecords.Count(it => it.Status == ApprovalStatusEnum.REJECT) == 1 ||
                             approvalStatus is ApprovalStatusEnum.PASS)
                         {
                             isSkip = true;
@@ -539,7 +542,7 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
 
                         var pn = await db.Queryable<ProcessNodeEntity>()
                             .LeftJoin<ProcessEntity>((pn, p) => p.StartNodeId == pn.Id)
-                            .Where((pn, p) => pn.ProcessId == processId)
+                            .Where((pn, p) => pn.ProcessId == processId && p.Id == processId)
                             .FirstAsync();
 
                         bool isHasNext = false;

@@ -59,7 +59,7 @@ namespace BelraNo.Bpm.Services
                     .WhereIF(!string.IsNullOrEmpty(type), x => x.WorkflowDefinitionId == type)
                     .WhereIF(createdFrom.HasValue, x => x.CreateTime >= createdFrom.Value)
                     .WhereIF(createdTo.HasValue, x => x.CreateTime <= createdTo.Value)
-                    .ToPageListAsync(skip,take);
+                    .Skip(skip).Take(take).ToListAsync();
             return rawResult.Select((PersistedWorkflow item) => item.ToWorkflowInstance());
         }
 
