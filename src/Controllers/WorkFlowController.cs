@@ -36,12 +36,12 @@ namespace BelraNo.Bpm.Controllers
         /// </summary>
         public WorkFlowController(
             BelraNo.Authorization.IAuthenticationServiceProvider authenticationServiceProvider,
-            BelraNo.Bpm.Services.IWorkFlowService wrkFlowService,
+            BelraNo.Bpm.Services.IWorkFlowService workFlowService,
             SqlSugar.ISqlSugarClient sqlSugarClient
         )
         {
             this.AuthenticationServiceProvider = authenticationServiceProvider;
-            this.WorkFlowService = wrkFlowService;
+            this.WorkFlowService = workFlowService;
             this.DbClient = sqlSugarClient;
         }
 

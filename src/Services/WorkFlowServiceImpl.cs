@@ -296,7 +296,7 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
                 .LeftJoin<ProcessNodeEntity>((pnc, pn) => pnc.ProcessNodeId == pn.Id)
                 .LeftJoin<ProcessApprovalRecordEntity>((pnc, pn, par) => pnc.ProcessApprovalRecordId == par.Id)
                 .LeftJoin<ProcessNodeApprovalRecordEntity>((pnc, pn, par, pnar) => pnar.ProcessNodeExecRecordId == pnc.Id && pnar.ApprovalId == approvalId)
-                .Where((pnc, pn, par, pnar) => pnc.Id == nodeExecId && pnc.Status == (int)ProcessNodeExecStatusEnum.PROCESSING) // 此节点已经被执行过一次，就不在执行了！
+                .Where((pnc, pn, par, pnar) => pnc.Id == nodeExecId && pnc.Status == ProcessNodeExecStatusEnum.PROCESSING) // 此节点已经被执行过一次，就不在执行了！
                 .Select((pnc, pn, par, pnar) => new
                 {
                     Id = pnc.Id,
@@ -365,9 +365,9 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
                     case ApprovalMethodEnum.AND:
 
                         // 会签
-                        var fCount = processers.Count - allApprovalNodeRecords.Count(it => it.Status == ApprovalStatusEnum.PASS) == 1;
+                        var isLastToPass = processers.Count - allApprovalNodeRecords.Count(it => it.Status == ApprovalStatusEnum.PASS) == 1;
 
-                        if (fCount && approvalStatus == ApprovalStatusEnum.PASS)
+                        if (isLastToPass && approvalStatus == ApprovalStatusEnum.PASS)
                         {
                             isSkip = true;
                         }
@@ -420,7 +420,7 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
 
                 // 更新节点状态
                 await DbClient.Updateable<ProcessNodeExecRecordEntity>().SetColumns(it => it.Status == processNodeExecState)
-                .Where(it => it.Id == execNodeData.Id && it.Status == (int)ProcessNodeExecStatusEnum.PROCESSING).ExecuteCommandAsync();
+                .Where(it => it.Id == execNodeData.Id && it.Status == ProcessNodeExecStatusEnum.PROCESSING).ExecuteCommandAsync();
 
                 // 2. 开启一个线程【执行下一步流程任务 ProcessNextNode 方法，且不能阻塞此线程执行】
                 ProcessNextNode(execNodeData.SenderId, execNodeData.ProcessId,
@@ -492,12 +492,11 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
 
                 // 1. 创建流程审批记录实体对象, 设置相关属性
                 // 2. 保存流程审批记录
-                long nodeExecRecordId = await db.Insertable(nodeExecRecord).AutoExecuteReturnRecIdAsync();
-                nodeExecRecord.Id = nodeExecRecordId;
+                nodeExecRecord.Id = await db.Insertable(nodeExecRecord).AutoExecuteReturnRecIdAsync();
 
                 var approvalEntity = await db.Queryable<ProcessApprovalRecordEntity>().SingleAsync(par => par.Id == processApprovalRecordId);
                 long processNodeId = nextProcessNode.Id;
-                long? nodeParentId2 = nextProcessNode.ParentNodeId;
+                long? nextNodeParentId = nextProcessNode.ParentNodeId;
                 ProcessNodeOptionsBo? opsBo = nextProcessNode.Options;
                 ProcessNodeExecStatusEnum recStatus = nodeExecRecord.Status;
                 switch (nextProcessNode.Type)
@@ -552,8 +551,8 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
                             foreach (var conditionNode in conditionNodes)
                             {
                                 remark = conditionNode.Desc ?? "";
-                                var opsBondNode = conditionNode.Options;
-                                if (opsBondNode is not null && opsBondNode.Conditions is not null) // 存在条件
+                                var conditionOptions = conditionNode.Options;
+                                if (conditionOptions is not null && conditionOptions.Conditions is not null) // 存在条件
                                 {
                                     // 如果是最后一个，那么直接让其执行，表示进入默认处理！
                                     if (conditionNodes[^1] == conditionNode)
@@ -582,7 +581,7 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
                                 if (isHasNext)
                                 {
                                     processNodeId = conditionNode.Id;
-                                    nodeParentId2 = conditionNode.ParentNodeId;
+                                    nextNodeParentId = conditionNode.ParentNodeId;
                                     recStatus = ProcessNodeExecStatusEnum.PASS;
                                     break;
                                 }
@@ -606,7 +605,7 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
                             }).AutoExecuteReturnRecIdAsync();
 
                             // 继续该条件以后的流程
-                            ProcessNextNode(senderId, processId, processNodeId, recStatus, processApprovalRecordId, nodeParentId2);
+                            ProcessNextNode(senderId, processId, processNodeId, recStatus, processApprovalRecordId, nextNodeParentId);
                         }
 
                         break;
@@ -628,7 +627,7 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
                                 RecipientId = recipientId,
                             }).ToList()).AutoExecuteReturnRecIdAsync();
                         }
-                        ProcessNextNode(senderId, processId, processNodeId, recStatus, processApprovalRecordId, nodeParentId2);
+                        ProcessNextNode(senderId, processId, processNodeId, recStatus, processApprovalRecordId, nextNodeParentId);
                         break;
 
                     //选择推送方式通知给决策人；
@@ -636,10 +635,10 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
 
                         if (opsBo is not null && opsBo.Title is not null && opsBo.Content is not null && opsBo.NotificationTypes is not null)
                         {
-                            var processers2 = await GetProcesserList(db, senderId, opsBo);
-                            if (processers2.Count > 0)
+                            var receivers = await GetProcesserList(db, senderId, opsBo);
+                            if (receivers.Count > 0)
                             {
-                                await MsNotify.PushMessage(opsBo.NotificationTypes.ToArray(), processers2, new BelraNo.Ms.Data.Entitys.MsMessageEntity
+                                await MsNotify.PushMessage(opsBo.NotificationTypes.ToArray(), receivers, new BelraNo.Ms.Data.Entitys.MsMessageEntity
                                 {
                                     Title = opsBo.Title,
                                     Content = opsBo.Content,
@@ -648,12 +647,12 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
                                 });
                             }
                         }
-                        ProcessNextNode(senderId, processId, processNodeId, recStatus, processApprovalRecordId, nodeParentId2);
+                        ProcessNextNode(senderId, processId, processNodeId, recStatus, processApprovalRecordId, nextNodeParentId);
                         break;
                     case ProcessNodeTypeEnum.END:
                     default:
                         ApprovalStatusEnum approvalState = execStatus == ProcessNodeExecStatusEnum.PASS ? ApprovalStatusEnum.PASS : ApprovalStatusEnum.REJECT;
-                        string? remark2 = "";
+                        string? memo = "";
 
                         try
                         {
@@ -683,18 +682,18 @@ public class WorkFlowServiceImpl : IWorkFlowService, ISingleton, IPrivateDepende
                         catch (AppFriendlyException ex)
                         {
                             approvalState = ApprovalStatusEnum.REJECT;
-                            remark2 = $"审批完成时：{ex.Message}!";
+                            memo = $"审批完成时：{ex.Message}!";
                         }
                         catch (Exception)
                         {
                             approvalState = ApprovalStatusEnum.REJECT;
-                            remark2 = $"审批完成时：发生意外错误!";
+                            memo = $"审批完成时：发生意外错误!";
                         }
                         finally
                         {
                             // 更新审批记录实体表
                             await db.Updateable<ProcessApprovalRecordEntity>().SetColumns(it => it.Status == approvalState)
-                                .SetColumns(it => it.Memo == remark2).Where(it => it.Id == processApprovalRecordId && it.Status == (int)ApprovalStatusEnum.READY).ExecuteCommandAsync();
+                                .SetColumns(it => it.Memo == memo).Where(it => it.Id == processApprovalRecordId && it.Status == ApprovalStatusEnum.READY).ExecuteCommandAsync();
                         }
                         break;
                         #endregion
