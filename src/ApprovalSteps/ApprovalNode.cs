@@ -32,7 +32,7 @@ namespace BelraNo.Bpm.ApprovalSteps
             var approvalRecordDetailRecords = await sqlSugarClient.Queryable<ApprovalDetailRecordEntity>()
                 .Where(it=>it.ApprovalStepExecRecordId == approvalExecRecord.Id)
                 .ToListAsync();
-            var tempApprovalRecordDetailRecord = approvalRecordDetailRecords.Where(item => item.Status != ApprovalStatusEnum.READY).ToList();
+            var decidedApprovalRecordDetailRecords = approvalRecordDetailRecords.Where(item => item.Status != ApprovalStatusEnum.READY).ToList();
             var approvalRecordDetailRecord = approvalRecordDetailRecords.FirstOrDefault(item=>item.ApproverId==ApprovalContext.ApproverId&&item.Status==ApprovalStatusEnum.READY);
             if (approvalRecordDetailRecord == null) throw Oops.Bah("无效的审批行为！");
             await sqlSugarClient.AsTenant().BeginTranAsync();
@@ -44,11 +44,10 @@ namespace BelraNo.Bpm.ApprovalSteps
                     .SetColumns(it=> it.IsWaitQueue == false)
                     .Where(it=>it.Id == approvalRecordDetailRecord.Id)
                     .ExecuteCommandAsync();
-                var approvalMethod = ApprovalContext.ApprovalMethod;
-                switch (approvalMethod)
+                switch (ApprovalContext.ApprovalMethod)
                 {
                     case ApprovalMethodEnum.OR:
-                        if (ApprovalContext.Result == ApprovalStatusEnum.REJECT && approvalRecordDetailRecords.Count - tempApprovalRecordDetailRecord.Count > 1)
+                        if (ApprovalContext.Result == ApprovalStatusEnum.REJECT && approvalRecordDetailRecords.Count - decidedApprovalRecordDetailRecords.Count > 1)
                         {
                             ApprovalContext.Result = ApprovalStatusEnum.READY;
                         }
@@ -57,12 +56,12 @@ namespace BelraNo.Bpm.ApprovalSteps
                         if (ApprovalContext.Result==ApprovalStatusEnum.REJECT)
                         {
                             ApprovalContext.Result = ApprovalStatusEnum.REJECT;
-                            ApprovalContext.Reason = tempApprovalRecordDetailRecord.LastOrDefault(item=>item.Status== ApprovalStatusEnum.REJECT&&!string.IsNullOrEmpty(item.Reason))?.Reason ?? ApprovalContext.Reason;
+                            ApprovalContext.Reason = decidedApprovalRecordDetailRecords.LastOrDefault(item=>item.Status== ApprovalStatusEnum.REJECT&&!string.IsNullOrEmpty(item.Reason))?.Reason ?? ApprovalContext.Reason;
                         }
-                        else if(ApprovalContext.Result==ApprovalStatusEnum.PASS&&(approvalRecordDetailRecords.Count- tempApprovalRecordDetailRecord.Count)==1&& tempApprovalRecordDetailRecord.All(item => item.Status != ApprovalStatusEnum.REJECT))
+                        else if(ApprovalContext.Result==ApprovalStatusEnum.PASS&&(approvalRecordDetailRecords.Count- decidedApprovalRecordDetailRecords.Count)==1&& decidedApprovalRecordDetailRecords.All(item => item.Status != ApprovalStatusEnum.REJECT))
                         {
                             ApprovalContext.Result = ApprovalStatusEnum.PASS;
-                            ApprovalContext.Reason = tempApprovalRecordDetailRecord.LastOrDefault(item => item.Status == ApprovalStatusEnum.PASS && !string.IsNullOrEmpty(item.Reason))?.Reason;
+                            ApprovalContext.Reason = decidedApprovalRecordDetailRecords.LastOrDefault(item => item.Status == ApprovalStatusEnum.PASS && !string.IsNullOrEmpty(item.Reason))?.Reason;
                         }
                         else
                         {
@@ -75,12 +74,12 @@ namespace BelraNo.Bpm.ApprovalSteps
                         if (ApprovalContext.Result==ApprovalStatusEnum.REJECT)
                         {
                             ApprovalContext.Result = ApprovalStatusEnum.REJECT;
-                            ApprovalContext.Reason = tempApprovalRecordDetailRecord.LastOrDefault(item => item.Status == ApprovalStatusEnum.REJECT && !string.IsNullOrEmpty(item.Reason))?.Reason ?? ApprovalContext.Reason;
+                            ApprovalContext.Reason = decidedApprovalRecordDetailRecords.LastOrDefault(item => item.Status == ApprovalStatusEnum.REJECT && !string.IsNullOrEmpty(item.Reason))?.Reason ?? ApprovalContext.Reason;
                         }
-                        else if(waitQueueApprovalDetailRecords.Count==0&&ApprovalContext.Result==ApprovalStatusEnum.PASS&&tempApprovalRecordDetailRecord.All(item => item.Status != ApprovalStatusEnum.REJECT))
+                        else if(waitQueueApprovalDetailRecords.Count==0&&ApprovalContext.Result==ApprovalStatusEnum.PASS&&decidedApprovalRecordDetailRecords.All(item => item.Status != ApprovalStatusEnum.REJECT))
                         {
                             ApprovalContext.Result = ApprovalStatusEnum.PASS;
-                            ApprovalContext.Reason = tempApprovalRecordDetailRecord.LastOrDefault(item => item.Status == ApprovalStatusEnum.PASS && !string.IsNullOrEmpty(item.Reason))?.Reason;
+                            ApprovalContext.Reason = decidedApprovalRecordDetailRecords.LastOrDefault(item => item.Status == ApprovalStatusEnum.PASS && !string.IsNullOrEmpty(item.Reason))?.Reason;
                         }
                         else
                         {

@@ -41,14 +41,13 @@ public class ApprovalController : ControllerBase
     [HttpPost("flows")]
     public virtual List<dynamic> FlowList()
     {
-        var data = BpmAppModuleStartup.InnerApprovalFlowList.Select(item => new
+        return BpmAppModuleStartup.InnerApprovalFlowList.Select(item => new
         {
             item.Attribute.Name,
             item.Attribute.Desc,
             item.Attribute.IconName,
             item.Attribute.IconColor
         }).ToList<dynamic>();
-        return data;
     }
 
     private static Task<ApprovalRecordDto> ApprovalRecordProcessHandle(
@@ -75,8 +74,7 @@ public class ApprovalController : ControllerBase
                 {
                     try
                     {
-                        var record = dvGetDetailMethod.Invoke(dvHandlerObj, new object[] { receiptRecordRecId });
-                        item.ReceiptRecord = record;
+                        item.ReceiptRecord = dvGetDetailMethod.Invoke(dvHandlerObj, new object[] { receiptRecordRecId });
                     }
                     catch
                     {
@@ -129,14 +127,13 @@ public class ApprovalController : ControllerBase
         var handleResult = await Task.WhenAll(list.Select(item =>
             ApprovalRecordProcessHandle(item, item.RecId.ToString())).ToList());
 
-        var pageResult = new RESTfulResult<List<ApprovalRecordDto>>
+        return new RESTfulResult<List<ApprovalRecordDto>>
         {
             Rows = handleResult.ToList(),
             Total = RefAsyncTotalCount,
             PageIndex = query.PageIndex,
             PageSize = query.PageSize
         };
-        return pageResult;
     }
 
     /// <summary>
@@ -169,14 +166,13 @@ public class ApprovalController : ControllerBase
             }
             return item;
         }).ToList();
-        var result = new RESTfulResult<List<InitiatorDto>>
+        return new RESTfulResult<List<InitiatorDto>>
         {
             Rows = handleResult.ToList(),
             Total = RefAsyncTotalCount,
             PageIndex = query.PageIndex,
             PageSize = query.PageSize
         };
-        return result;
     }
 
     /// <summary>
@@ -205,14 +201,13 @@ public class ApprovalController : ControllerBase
             .ToPageListAsync(query.PageIndex, query.PageSize, RefAsyncTotalCount);
         var handleResult = await Task.WhenAll(list.Select(item => 
             ApprovalRecordProcessHandle(item, item.RecId.ToString())).ToList());
-        var result = new RESTfulResult<List<ApprovalRecordDto>>
+        return new RESTfulResult<List<ApprovalRecordDto>>
         {
             Rows = handleResult.ToList(),
             Total = RefAsyncTotalCount,
             PageIndex = query.PageIndex,
             PageSize = query.PageSize
         };
-        return result;
     }
 
     /// <summary>
@@ -243,14 +238,13 @@ public class ApprovalController : ControllerBase
             .ToPageListAsync(query.PageIndex, query.PageSize, RefAsyncTotalCount);
         var handleResult = await Task.WhenAll(list.Select(item => 
             ApprovalRecordProcessHandle(item, item.RecId.ToString())).ToList());
-        var result = new RESTfulResult<List<ApprovalRecordDto>>
+        return new RESTfulResult<List<ApprovalRecordDto>>
         {
             Rows = handleResult.ToList(),
             Total = RefAsyncTotalCount,
             PageIndex = query.PageIndex,
             PageSize = query.PageSize
         };
-        return result;
     }
 
     /// <summary>
