@@ -8,6 +8,7 @@ using BelraNo.Authorization;
 using BelraNo.Database;
 using BelraNo.Ms.Data.Entitys;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ActionConstraints;
 using Microsoft.AspNetCore.Mvc.ApplicationModels;
@@ -98,7 +99,7 @@ public static class BelraNoApp
     {
         public void OnException(ExceptionContext context)
         {
-            context.Result = new ContentResult { Content = context.Exception.Message, StatusCode = 500 };
+            context.Result = new ContentResult { Content = context.Exception.Message, StatusCode = StatusCodes.Status500InternalServerError };
             context.ExceptionHandled = true;
         }
     }
