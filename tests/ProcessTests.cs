@@ -48,8 +48,14 @@ public class ProcessTests(BpmHost host) : IClassFixture<BpmHost>
             .OrderBy(it => it.Id, OrderByType.Desc).FirstAsync()).Id;
     }
 
-    private Task<ProcessNodeExecRecordEntity> Waiting(long record) => BpmHost.Until(() => host.Db.Queryable<ProcessNodeExecRecordEntity>()
-        .FirstAsync(it => it.ProcessApprovalRecordId == record && it.Status == ProcessNodeExecStatusEnum.PROCESSING), exec => exec is not null);
+    // 审批节点的执行记录先于它的审批人记录写入：两者都在才算等到
+    private async Task<ProcessNodeExecRecordEntity> Waiting(long record, bool hasApprovers = true)
+    {
+        var exec = await BpmHost.Until(() => host.Db.Queryable<ProcessNodeExecRecordEntity>()
+            .FirstAsync(it => it.ProcessApprovalRecordId == record && it.Status == ProcessNodeExecStatusEnum.PROCESSING), exec => exec is not null);
+        await BpmHost.Until(() => Approvals(exec.Id), approvals => approvals.Count > 0 || !hasApprovers);
+        return exec;
+    }
 
     private Task<List<ProcessNodeApprovalRecordEntity>> Approvals(long nodeExec)
         => host.Db.Queryable<ProcessNodeApprovalRecordEntity>().Where(it => it.ProcessNodeExecRecordId == nodeExec).ToListAsync();
@@ -213,7 +219,7 @@ public class ProcessTests(BpmHost host) : IClassFixture<BpmHost>
         (process, sender, end) = await NewProcess();
         await EndAfter(process, end, await Approver(process, sender, ApprovalMethodEnum.AND));
         record = await Start(process);
-        await Approve(2, (await Waiting(record)).Id, ApprovalStatusEnum.REJECT);
+        await Approve(2, (await Waiting(record, hasApprovers: false)).Id, ApprovalStatusEnum.REJECT);
         Assert.Equal(ApprovalStatusEnum.PASS, (await Finished(record)).Status);
     }
 
